@@ -60,18 +60,24 @@ namespace Quavoria.Tests
                 "<Signal Name=\"Page\" MuxType=\"MuxSwitch\" StartBit=\"0\" SignalSize=\"8\" " + cLayout + " />" +
                 "<Signal Name=\"Voltage\" MuxType=\"Multiplexed\" MuxValue=\"1\" StartBit=\"8\" SignalSize=\"12\" Active=\"True\" AppSignalId=\"3\" " + cLayout + " />" +
                 "<Signal Name=\"Plain\" StartBit=\"0\" SignalSize=\"8\" Active=\"True\" AppSignalId=\"5\" " + cLayout + " />" +
+                "</Message>" +
+                "<Message Name=\"BatteryLe\" CanId=\"513\">" +
+                "<Signal Name=\"Page\" MuxType=\"MuxSwitch\" StartBit=\"0\" SignalSize=\"8\" ByteOrder=\"LittleEndian\" />" +
+                "<Signal Name=\"Voltage\" MuxType=\"Multiplexed\" MuxValue=\"1\" StartBit=\"8\" SignalSize=\"12\" Active=\"True\" AppSignalId=\"3\" " + cLayout + " />" +
                 "</Message>"));
 
             Assert.Equal(new[]
             {
                 "291 Motor 0 False 0 0 False 0 0 0 0",
-                "512 Battery 8 True 0 8 False 0 1 255 0"
+                "512 Battery 8 True 0 8 False 0 1 255 0",
+                "513 BatteryLe 8 True 7 8 True 0 1 255 0"
             }, m_messages);
             Assert.Equal(new[]
             {
                 "291 0 Speed False False False  3 3 3 2 0 1",
                 "291 2 Temp False True True degC 2 1 255 0 1 2",
-                "512 1 Voltage True False False  2 2 15 0 2 3"
+                "512 1 Voltage True False False  2 2 15 0 2 3",
+                "513 1 Voltage True False False  2 2 15 0 3 3"
             }, m_signals);
             Assert.Empty(m_errorTypes);
         }

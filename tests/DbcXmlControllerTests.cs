@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using Xunit;
 
@@ -72,6 +73,7 @@ namespace Quavoria.Tests
         public void ContentAsStringRoundTrips()
         {
             DbcXmlController controller = new DbcXmlController(m_instanceName, null, HandleError);
+            Assert.Null(controller.GetDbcXmlContent());
 
             Assert.True(controller.SetDbcXmlContent(cPlain));
             Assert.Equal(XElement.Parse(cPlain).ToString(), controller.GetDbcXmlContent());
@@ -120,6 +122,9 @@ namespace Quavoria.Tests
             controller.XmlDbcContent.Elements("Message").Remove();
             controller.OnControlAction(DbcXmlController.eControlAction.RevertBack);
             Assert.Equal(4, controller.XmlDbcContent.Elements("Message").Count());
+            DbcXmlViewModel reverted = (DbcXmlViewModel)typeof(DbcXmlController)
+                .GetField("m_dbcViewModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            Assert.Equal(new[] { "Speed", "Voltage" }, reverted.SignalEntries.Select(entry => entry.SignalName));
 
             controller.OnControlAction(DbcXmlController.eControlAction.ApplySettingsToDecoder);
             Assert.Equal(new[] { 1 }, decoderActions);

@@ -331,8 +331,8 @@ namespace Quavoria.DsCanDecoderLib.DbcXml
             if (byteOrderS == "LittleEndian")
             {
                 // This changes the start bit passed both to PrepareConversion and to the callback.
-                // For example, StartBit 4 with size 8 becomes 12.
-                muxStartBit += muxSize;
+                // For example, StartBit 4 with size 8 becomes 11, the switch's last bit.
+                muxStartBit += muxSize - 1;
             }
 
             // Any ByteOrder other than "LittleEndian" counts as big endian, and so does a missing
@@ -742,7 +742,7 @@ namespace Quavoria.DsCanDecoderLib.DbcXml
             finalShiftRight = 0; // wenn 0, dann kein shift
 
             // For big endian this is the bit with the highest index. For little endian it is the
-            // start bit as given, which for the mux switch has already been moved past its end.
+            // start bit as given, which for the mux switch has already been moved to its last bit.
             uint endBit = 0; // the first bit of interpretation
 
             // little endian

@@ -145,15 +145,22 @@ namespace Quavoria.DsCanDecoderLib.DecoderSettings
         }
 
         /// <summary>
-        /// RevertBack reloads from the file through a new view model; ApplySettingsToDecoder
-        /// forwards the value 1 to the decoder callback.
+        /// RevertBack reloads from the file through a new view model, which keeps the application
+        /// signals and is analysed again; ApplySettingsToDecoder forwards the value 1 to the
+        /// decoder callback.
         /// </summary>
         public void OnControlAction(eControlAction action)
         {
             switch (action)
             {
                 case eControlAction.RevertBack:
+                    List<AppSignal> appSignals = m_dbcViewModel.ApplicationSignals;
                     InitViewModel();
+                    if (appSignals != null)
+                    {
+                        m_dbcViewModel.ApplicationSignals = appSignals;
+                    }
+                    m_dbcViewModel.AnalyzeDbcFile();
                     break;
                 case eControlAction.ApplySettingsToDecoder:
                     if (m_decoderAction != null)

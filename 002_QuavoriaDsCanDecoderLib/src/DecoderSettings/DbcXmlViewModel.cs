@@ -147,6 +147,10 @@ namespace Quavoria.DsCanDecoderLib.DecoderSettings
 
         public string GetDbcXmlContent()
         {
+            if (m_dbcContent == null)
+            {
+                return null;
+            }
             return m_dbcContent.ToString();
         }
 
