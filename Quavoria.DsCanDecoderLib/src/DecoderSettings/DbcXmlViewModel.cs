@@ -134,7 +134,7 @@ namespace Quavoria.DsCanDecoderLib.DecoderSettings
             {
                 if (m_errorMessageHandler != null)
                 {
-                    m_errorMessageHandler("SetDbcXmlContent has incorrect content: " + e.ToString(), 3);
+                    m_errorMessageHandler("SetDbcXmlContent has incorrect content: " + e.ToString(), (int)UiMessage.eType.Alert);
                 }
                 else
                 {
@@ -253,7 +253,7 @@ namespace Quavoria.DsCanDecoderLib.DecoderSettings
                 {
                     if (m_errorMessageHandler != null)
                     {
-                        m_errorMessageHandler("Message named " + messageName + " has incorrect Attributes: " + e.ToString(), 3);
+                        m_errorMessageHandler("Message named " + messageName + " has incorrect Attributes: " + e.ToString(), (int)UiMessage.eType.Alert);
                     }
                     else
                     {
