@@ -229,13 +229,13 @@ namespace Quavoria.DsCanDecoderLib.DecoderSettings
                     {
                         throw new Exception(string.Format("In {0}: Message [{1}]: no CanId. {2}", "ActivationVM", messageName, aMessage.ToString()));
                     }
-                    else if (msgCanId <= (uint)0)
+                    else if (msgCanId <= 0)
                     {
                         throw new Exception(string.Format("In {0}: Message [{1}]: CanId equal or less than 0: {2}  {3}", "ActivationVM", messageName, msgCanId, aMessage.ToString()));
                     }
                     // Clears bit 31 so the id fits an int; for example 0x80000123 becomes 0x123. A
                     // CanId of 0 is rejected just above.
-                    int canId = (int)(((msgCanId > (uint)0x7FFFFFFF) ? msgCanId & (uint)0x7FFFFFFF : msgCanId));
+                    int canId = (int)((msgCanId > 0x7FFFFFFF) ? msgCanId & 0x7FFFFFFF : msgCanId);
 
                     // Multiplexer switch signals and the AnswerType and ByteCount signals are
                     // excluded from the editable list.
